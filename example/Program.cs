@@ -136,11 +136,7 @@ namespace VolumetricsPerformance.Example
                     Input.Press(Parse<KeyCode>(args[0]), args.Skip(1).Select(Parse<KeyCode>).ToArray());
                     return true;
                 case "button":
-                    ApplicationLauncherButton button = ApplicationLauncher.Instance.Buttons.LastOrDefault();
-                    if (button == null)
-                    {
-                        throw new InvalidOperationException("no launcher button");
-                    }
+                    ApplicationLauncherButton button = Button();
                     if (Choice(args, "left", "right"))
                     {
                         button.Click();
@@ -151,12 +147,7 @@ namespace VolumetricsPerformance.Example
                     }
                     return true;
                 case "hover":
-                    ApplicationLauncherButton hovered = ApplicationLauncher.Instance.Buttons.LastOrDefault();
-                    if (hovered == null)
-                    {
-                        throw new InvalidOperationException("no launcher button");
-                    }
-                    hovered.Hover(Choice(args, "on", "off"));
+                    Button().Hover(Choice(args, "on", "off"));
                     return true;
                 case "mouse":
                     Vector2 mouse = Pair(args);
@@ -287,6 +278,16 @@ namespace VolumetricsPerformance.Example
             Console.WriteLine(icon == null ? "button: none" : "button: icon=" + icon.width + "x" + icon.height +
                 " fill=" + icon.GetPixel(icon.width / 2, icon.height / 2) + " border=" + icon.GetPixel(0, 0));
             Console.WriteLine("locks: " + (InputLockManager.Locks.Count == 0 ? "none" : string.Join(", ", InputLockManager.Locks.Keys)));
+        }
+
+        private static ApplicationLauncherButton Button()
+        {
+            ApplicationLauncherButton button = ApplicationLauncher.Instance.Buttons.LastOrDefault();
+            if (button == null)
+            {
+                throw new InvalidOperationException("no launcher button");
+            }
+            return button;
         }
 
         private static MapObject BodyTarget(CelestialBody body)

@@ -29,8 +29,6 @@ namespace Atmosphere
         private CloudsRaymarchedVolume layerRaymarchedVolume = new CloudsRaymarchedVolume();
         private bool layerEnabled;
 
-        internal CloudsManager.LayerConfig Config { get; private set; }
-
         // Switches the 2D layer with the layer.
         public bool enabled
         {
@@ -44,7 +42,6 @@ namespace Atmosphere
 
         internal void Setup(CloudsManager.LayerConfig config)
         {
-            Config = config;
             celestialBody = config.celestialBody;
             body = config.body;
             layerRaymarchedVolume.currentTimeFadeDensity = config.density;
@@ -52,9 +49,13 @@ namespace Atmosphere
             enabled = true;
         }
 
+        internal string Body { get { return body; } }
+
+        internal bool IsInScene { get { return gameObject.scene.IsValid(); } }
+
         public override string ToString()
         {
-            return body + (Config.prefab ? " (prefab)" : "") + " enabled=" + layerEnabled +
+            return body + (IsInScene ? "" : " (prefab)") + " enabled=" + layerEnabled +
                 " layer2D=" + layer2D.enabled +
                 " density=" + layerRaymarchedVolume.currentTimeFadeDensity.ToString(CultureInfo.InvariantCulture) +
                 " coverage=" + layerRaymarchedVolume.currentTimeFadeCoverage.ToString(CultureInfo.InvariantCulture);
@@ -102,7 +103,7 @@ namespace Atmosphere
             int count = 0;
             foreach (CloudsPQS layer in layers)
             {
-                if (layer.Config.body == body && !layer.Config.prefab)
+                if (layer.Body == body && layer.IsInScene)
                 {
                     layer.enabled = true;
                     count++;

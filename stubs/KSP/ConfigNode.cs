@@ -37,8 +37,9 @@ public class ConfigNode
             int comment = line.IndexOf("//", StringComparison.Ordinal);
             text.Append(comment >= 0 ? line.Substring(0, comment) : line).Append('\n');
         }
+        ConfigNode root = new ConfigNode();
         Stack<ConfigNode> open = new Stack<ConfigNode>();
-        open.Push(new ConfigNode());
+        open.Push(root);
         string pendingName = "";
         foreach (string part in Regex.Split(text.ToString(), "([{}])"))
         {
@@ -61,11 +62,7 @@ public class ConfigNode
                 pendingName = ReadLines(open.Peek(), part);
             }
         }
-        while (open.Count > 1)
-        {
-            open.Pop();
-        }
-        return open.Pop();
+        return root;
     }
 
     // Adds each "key = value" line to the node; a last bare word names the node that follows.
