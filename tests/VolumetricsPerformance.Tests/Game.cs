@@ -11,7 +11,21 @@ namespace VolumetricsPerformance.Tests
     // Runs the example in a fresh process, since the add-on loads its settings and EVE once a game.
     internal sealed class Game
     {
-        internal readonly string Root = Path.Combine(Path.GetTempPath(), "vp-tests", Guid.NewGuid().ToString("N"));
+        // One folder a test run, removed when the run ends.
+        private static readonly string RunFolder = Path.Combine(Path.GetTempPath(), "vp-tests", Guid.NewGuid().ToString("N"));
+
+        static Game()
+        {
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
+            {
+                if (Directory.Exists(RunFolder))
+                {
+                    Directory.Delete(RunFolder, true);
+                }
+            };
+        }
+
+        internal readonly string Root = Path.Combine(RunFolder, Guid.NewGuid().ToString("N"));
 
         internal string PluginData { get { return Path.Combine(Root, "GameData", "VolumetricsPerformance", "PluginData"); } }
 
