@@ -313,13 +313,13 @@ namespace VolumetricsPerformance
                 {
                     return;
                 }
-                object matComponent = layer2DField.GetValue(layer);
+                object layer2D = layer2DField.GetValue(layer);
                 // A layer whose layer2D field is null is left alone without logging.
-                if (matComponent == null)
+                if (layer2D == null)
                 {
                     return;
                 }
-                layer2DEnabledProperty.SetValue(matComponent, value, null);
+                layer2DEnabledProperty.SetValue(layer2D, value, null);
             }
             catch (Exception e)
             {
@@ -340,14 +340,14 @@ namespace VolumetricsPerformance
                 {
                     return false;
                 }
-                object matComponent = layerRaymarchedVolumeField.GetValue(layer);
-                if (matComponent == null)
+                object volume = layerRaymarchedVolumeField.GetValue(layer);
+                if (volume == null)
                 {
                     return false;
                 }
                 // The (float) unbox relies on Resolve having accepted only float fields.
-                density = (float)fadeDensityField.GetValue(matComponent);
-                coverage = (float)fadeCoverageField.GetValue(matComponent);
+                density = (float)fadeDensityField.GetValue(volume);
+                coverage = (float)fadeCoverageField.GetValue(volume);
                 return true;
             }
             catch (Exception e)
@@ -372,13 +372,13 @@ namespace VolumetricsPerformance
                 }
                 // The layerRaymarchedVolume object is fetched afresh on each call, so the values
                 // land on whatever instance the layer holds now.
-                object matComponent = layerRaymarchedVolumeField.GetValue(layer);
-                if (matComponent == null)
+                object volume = layerRaymarchedVolumeField.GetValue(layer);
+                if (volume == null)
                 {
                     return;
                 }
-                fadeDensityField.SetValue(matComponent, density);
-                fadeCoverageField.SetValue(matComponent, coverage);
+                fadeDensityField.SetValue(volume, density);
+                fadeCoverageField.SetValue(volume, coverage);
             }
             catch (Exception e)
             {
