@@ -292,7 +292,7 @@ namespace VolumetricsPerformance
                     }
                     if (GUILayout.Button("Default (LeftAlt + Equals)"))
                     {
-                        SetBinding(KeyCode.LeftAlt, KeyCode.Equals, "key reset");
+                        SetBinding(Settings.DefaultModifier, Settings.DefaultKey, "key reset");
                     }
                     GUILayout.EndHorizontal();
                 }
