@@ -23,7 +23,7 @@ namespace VolumetricsPerformance
         {
             try
             {
-                Log.Info("loaded, version " + typeof(Startup).Assembly.GetName().Version?.ToString() + " (phase 3b)");
+                Log.Info("loaded, version " + typeof(Startup).Assembly.GetName().Version?.ToString());
                 Settings.Load();
                 EveAccess.Init();
             }
